@@ -453,7 +453,7 @@ namespace ElneFen
 			/// <summary>
 			/// Builds one output row from a source record.
 			/// </summary>
-			private IDbFieldCollection GetRecord(IDbFieldCollection fieldsFormat, IDataRecord record, Hashtable columnLinks, bool doManualIncrement)
+			private IDbFieldCollection GetRecord(IDbFieldCollection fieldsFormat, IDataReader record, Hashtable columnLinks, bool doManualIncrement)
 			{
 				Hashtable recordSchema = Query.GetSchemaTable(record);
 				IDbFieldCollection ans = DbObjectFactory.GetFieldCollection();

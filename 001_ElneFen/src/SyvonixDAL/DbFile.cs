@@ -80,7 +80,7 @@ namespace ElneFen.SyvonixDAL
 						"Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + strTempDB  + ";Jet OLEDB:Engine Type=5"
 					};
 
-				object oJetEngine	= Activator.CreateInstance(Type.GetTypeFromProgID("JRO.JetEngine"));
+				object oJetEngine	= Microsoft.VisualBasic.Interaction.CreateObject("JRO.JetEngine");
 
 				oJetEngine.GetType()
 						.InvokeMember("CompactDatabase", BindingFlags.InvokeMethod,
@@ -92,7 +92,8 @@ namespace ElneFen.SyvonixDAL
 					File.Move(strTempDB, sourceFile);
 				}
 
-				Marshal.ReleaseComObject(oJetEngine);
+				if(Marshal.IsComObject(oJetEngine))
+					Marshal.ReleaseComObject(oJetEngine);
 				oJetEngine	= null;
 
 				return true;
@@ -213,7 +214,8 @@ namespace ElneFen.SyvonixDAL
 					oFile.Delete();
 
 				catalog.Create(connectionString);
-				Marshal.ReleaseComObject(catalog);
+				if(Marshal.IsComObject(catalog))
+					Marshal.ReleaseComObject(catalog);
 			}
 			catch
 			{

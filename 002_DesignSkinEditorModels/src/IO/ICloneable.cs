@@ -1,0 +1,9 @@
+namespace DesignSkinEditor.IO
+{
+    /// <summary>
+    /// Marks a model that can be copied as a T.
+    /// </summary>
+    public interface ICloneable<T>
+    {
+    }
+}

@@ -1,0 +1,61 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Text;
+using ElneFen;
+using Xunit;
+
+// The list code shares files beside the assembly and process-wide caches: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Backend.Tests
+{
+	/// <summary>
+	/// A fresh folder a test, and the lists made in it as a caller makes them.
+	/// </summary>
+	public static class Files
+	{
+		public const string TextProperties = ";Extended Properties=\"text;HDR=Yes;FMT=Delimited(;)\"";
+
+		public static string NewFolder()
+		{
+			string folder = Path.Combine(Path.GetTempPath(), "backend-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			return folder;
+		}
+
+		/// <summary>A ';' delimited file with a header line, in a new folder.</summary>
+		public static string WriteText(string fileName, params string[] lines)
+		{
+			string path = Path.Combine(NewFolder(), fileName);
+			File.WriteAllLines(path, lines, new UTF8Encoding(false));
+			return path;
+		}
+
+		public static string TextConnection(string textFile)
+		{
+			return string.Format("Provider=Microsoft.Jet.OLEDB.4.0;Data Source={0}", Path.GetDirectoryName(textFile)) + TextProperties;
+		}
+
+		/// <summary>
+		/// A list made by CreateNew from people.csv, with Name and Age (as Long) beside the defaults.
+		/// </summary>
+		public static ISyvonixList PeopleList(params string[] rows)
+		{
+			string[] lines = new string[rows.Length + 1];
+			lines[0] = "Name;Phone;Age;Mail";
+			rows.CopyTo(lines, 1);
+			string text = WriteText("people.csv", lines);
+			string listFile = Path.Combine(Path.GetDirectoryName(text), "people.lst");
+
+			ISyvonixList list = ListFactory.GetList();
+			Assert.True(list.CreateNew(listFile, TextConnection(text), "people.csv", new ArrayList { "Name", "Age" }, new ArrayList { ElneFen.SyvonixDAL.eFieldType.Text, ElneFen.SyvonixDAL.eFieldType.Long }, "Phone", "Mail", false), Message(list.LastException));
+			return ListFactory.GetList(listFile);
+		}
+
+		public static string Message(Exception e)
+		{
+			return e == null ? string.Empty : e.ToString();
+		}
+	}
+}
