@@ -364,7 +364,7 @@ namespace System.Data.OleDb
 			sql	= Regex.Replace(sql, @"#([^#']+)#", match =>
 			{
 				DateTime date;
-				return DateTime.TryParse(match.Groups[1].Value, CultureInfo.InvariantCulture, DateTimeStyles.None, out date) ? date.ToString("''yyyy'-'MM'-'dd HH':'mm':'ss''", CultureInfo.InvariantCulture) : match.Value;
+				return DateTime.TryParse(match.Groups[1].Value, CultureInfo.InvariantCulture, DateTimeStyles.None, out date) ? "'" + date.ToString("yyyy'-'MM'-'dd HH':'mm':'ss", CultureInfo.InvariantCulture) + "'" : match.Value;
 			});
 			sql	= Regex.Replace(sql, @"\{guid\s*(\{[^}]*\})\}", "'$1'", Options).Replace("]![", "].[");
 
