@@ -3,6 +3,7 @@ using System.Collections;
 using System.IO;
 using System.Text;
 using ElneFen;
+using ElneFen.SyvonixDAL;
 using Xunit;
 
 // The list code shares files beside the assembly and process-wide caches: one test at a time.
@@ -49,8 +50,26 @@ namespace Backend.Tests
 			string listFile = Path.Combine(Path.GetDirectoryName(text), "people.lst");
 
 			ISyvonixList list = ListFactory.GetList();
-			Assert.True(list.CreateNew(listFile, TextConnection(text), "people.csv", new ArrayList { "Name", "Age" }, new ArrayList { ElneFen.SyvonixDAL.eFieldType.Text, ElneFen.SyvonixDAL.eFieldType.Long }, "Phone", "Mail", false), Message(list.LastException));
+			Assert.True(list.CreateNew(listFile, TextConnection(text), "people.csv", new ArrayList { "Name", "Age" }, new ArrayList { eFieldType.Text, eFieldType.Long }, "Phone", "Mail", false), Message(list.LastException));
 			return ListFactory.GetList(listFile);
+		}
+
+		/// <summary>Runs Jet SQL on a file as another program would, and lets the file go.</summary>
+		public static void Execute(string file, params string[] statements)
+		{
+			Query query = QueryFactory.GetQuery(string.Format(Query.ACCESS_CNX, file));
+			foreach (string statement in statements)
+				Assert.True(query.Execute(statement), Message(query.LastException));
+			QueryFactory.RemoveCacheQuery(query.ConnectionString);
+		}
+
+		/// <summary>A new Jet file made of the given DDL and rows.</summary>
+		public static string NewDatabase(string fileName, params string[] statements)
+		{
+			string file = Path.Combine(NewFolder(), fileName);
+			Assert.True(QueryFactory.CreateDatabase(file));
+			Execute(file, statements);
+			return file;
 		}
 
 		public static string Message(Exception e)

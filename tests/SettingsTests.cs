@@ -8,7 +8,7 @@ namespace Backend.Tests
 	public class SettingsTests
 	{
 		private readonly Settings _settings = Settings.GetInstance();
-		private readonly string _scripts = AppDomain.CurrentDomain.BaseDirectory + "Scripts";
+		private readonly string _scripts = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Scripts");
 
 		public SettingsTests()
 		{

@@ -1902,7 +1902,7 @@ namespace ElneFen
 				if (version == eVersion.Version522)
 				{
 					Add(29, eStateType.Telephony, Translations.t(string.Format(ListFactory.TranslationKeyFormat, 29)));
-					Add(1005, eStateType.Telephony, Translations.t(string.Format(ListFactory.TranslationKeyFormat, 1005)));
+					Add(1005, eStateType.Web, Translations.t(string.Format(ListFactory.TranslationKeyFormat, 1005)));
 					version					= eVersion.Version523;
 				}
 
@@ -2054,16 +2054,14 @@ namespace ElneFen
 			{
 				this._nStateCode				= StateCode;
 				this._nType						= Type;
-				// The name argument is ignored; the name always comes from the translation key for
-				// the code.
-				this._strName					= Translations.t(string.Format(ListFactory.TranslationKeyFormat, _nStateCode));
+				this._strName					= Name;
 			}
 
 			public CallStateItem(int StateCode, eStateType Type, string Name, int ReportCount, Query ListQuery)
 			{
 				this._nStateCode				= StateCode;
 				this._nType						= Type;
-				this._strName					= Translations.t(string.Format(ListFactory.TranslationKeyFormat, _nStateCode));
+				this._strName					= Name;
 				this._ReportCount				= ReportCount;
 				this._MyQuery					= ListQuery;
 			}

@@ -6,7 +6,7 @@ using System.Windows.Forms;
 namespace ElneFen
 {
 	/// <summary>
-	/// Texts by key, read from Translations.txt beside the assembly: one "key=text" a line. An
+	/// Texts by key, read from Translations.txt in the application's folder: one "key=text" a line. An
 	/// unknown key gives the key back.
 	/// </summary>
 	public sealed class Translations
@@ -48,7 +48,7 @@ namespace ElneFen
 		private static Hashtable Load()
 		{
 			Hashtable texts	= new Hashtable();
-			string path		= Path.Combine(Path.GetDirectoryName(typeof(Translations).Assembly.Location), FileName);
+			string path		= Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, FileName);
 
 			if (!File.Exists(path))
 				return texts;
