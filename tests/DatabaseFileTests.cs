@@ -77,12 +77,7 @@ namespace Backend.Tests
 			QueryFactory.RemoveCacheQuery(query.ConnectionString);
 
 			Assert.True(DbFile.Compact(file), Files.Message(DbFile.LastException));
-			query = QueryFactory.GetQuery(string.Format(Query.ACCESS_CNX, file));
-			IDataReader reader = query.GetReader("SELECT Count(*) AS CountOfPeople FROM [People]");
-			Assert.True(reader.Read());
-			Assert.Equal(1, reader["CountOfPeople"]);
-			reader.Close();
-			QueryFactory.RemoveCacheQuery(query.ConnectionString);
+			Assert.Equal(1, Files.Select(file, "SELECT Count(*) AS CountOfPeople FROM [People]")[0][0]);
 
 			string backupFolder = Files.NewFolder() + "/";
 			string zip = DbFile.DoBackup(file, backupFolder);

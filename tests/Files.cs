@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
+using System.Data;
 using System.IO;
+using System.Linq;
 using System.Text;
 using ElneFen;
 using ElneFen.SyvonixDAL;
@@ -61,6 +63,18 @@ namespace Backend.Tests
 			foreach (string statement in statements)
 				Assert.True(query.Execute(statement), Message(query.LastException));
 			QueryFactory.RemoveCacheQuery(query.ConnectionString);
+		}
+
+		/// <summary>Reads Jet SQL's rows from a file as another program would, and lets the file go.</summary>
+		public static object[][] Select(string file, string sql)
+		{
+			Query query = QueryFactory.GetQuery(string.Format(Query.ACCESS_CNX, file));
+			DataTable table = new DataTable();
+			IDataReader reader = query.GetReader(sql);
+			Assert.True(reader != null, Message(query.LastException));
+			table.Load(reader);
+			QueryFactory.RemoveCacheQuery(query.ConnectionString);
+			return table.Rows.Cast<DataRow>().Select(row => row.ItemArray).ToArray();
 		}
 
 		/// <summary>A new Jet file made of the given DDL and rows.</summary>

@@ -212,18 +212,7 @@ namespace Backend.Tests
 			Assert.Equal(DBNull.Value, record["AskSurveyId"]);
 			Assert.Equal(new object[] { 1, "611", "ann@x.org", "Ann", 30 }, new[] { ListFactory.FieldListId, ListFactory.FieldTelephone, ListFactory.FieldEmail, "Name", "Age" }.Select(name => record[name]));
 			Assert.Empty(list.GetReport().Where(state => state.StateCode == 3));
-			Assert.Equal(0, CountCalls(list.FileName));
-		}
-
-		private static int CountCalls(string listFile)
-		{
-			Query query = QueryFactory.GetQuery(string.Format(Query.ACCESS_CNX, listFile));
-			IDataReader reader = query.GetReader("SELECT Count(*) AS CountOfCall FROM AskAppel");
-			reader.Read();
-			int count = (int)reader["CountOfCall"];
-			reader.Close();
-			QueryFactory.RemoveCacheQuery(query.ConnectionString);
-			return count;
+			Assert.Empty(Files.Select(list.FileName, "SELECT * FROM AskAppel"));
 		}
 
 		[Fact]
@@ -250,11 +239,7 @@ namespace Backend.Tests
 			Assert.Equal(new object[] { 4, 3 }, Column(records, ListFactory.FieldLastTelephonyResult));
 			Assert.Equal(new DateTime(2024, 2, 1, 10, 0, 0), records.Rows[1]["AskAppTime"]);
 			Assert.False(records.Columns.Contains("AskOldAskInterview"));
-			Query query = QueryFactory.GetQuery(string.Format(Query.ACCESS_CNX, upgraded.FileName));
-			IDataReader calls = query.GetReader("SELECT AskInterview, CallId FROM AskAppel ORDER BY CallId");
-			Assert.True(calls.Read() && (int)calls["AskInterview"] == 2 && calls.Read() && (int)calls["AskInterview"] == 2 && !calls.Read());
-			calls.Close();
-			QueryFactory.RemoveCacheQuery(query.ConnectionString);
+			Assert.Equal(new[] { new object[] { 2, 70 }, new object[] { 2, 71 } }, Files.Select(upgraded.FileName, "SELECT AskInterview, CallId FROM AskAppel ORDER BY CallId"));
 		}
 
 		[Fact]

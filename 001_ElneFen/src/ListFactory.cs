@@ -1085,13 +1085,13 @@ namespace ElneFen
 				return true;
 			}
 			/// <summary>
-			/// Written as ASCII, so non-ASCII characters are lost. Text and memo values are quoted
+			/// Written as UTF-8, so accented characters are kept. Text and memo values are quoted
 			/// but embedded quotes are not escaped. Binary and other types produce an empty cell.
 			/// </summary>
 			private bool ExportToCSV(string FileName, ArrayList FieldsName, IDataReader Reader, int RecordCount)
 			{
 				FireEvent("Write export file...");
-				StreamWriter sw					= new StreamWriter(FileName, false, Encoding.ASCII);
+				StreamWriter sw					= new StreamWriter(FileName, false, Encoding.UTF8);
 
 				// Write fieldname
 				FireEvent("Write header row...");
