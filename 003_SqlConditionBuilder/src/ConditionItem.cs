@@ -240,14 +240,15 @@ namespace SqlConditionBuilder
 		}
 
 		/// <summary>
-		/// Loading ends here, and every link is refreshed from its combo or editor in one pass.
+		/// Loading ends here, and every link is refreshed from its combo or editor in one pass;
+		/// values restored with a Display of their own are kept as they are.
 		/// </summary>
 		private void EndInit()
 		{
 			this._isLoading = false;
 			this.ChangeField();
 			this.ChangeCompare();
-			this.ChangeValues(false);
+			this.ChangeValues(this._strValues != this._strValuesDisplay);
 			this.ChangeLogical();
 		}
 
