@@ -10,21 +10,13 @@ namespace Backend.Tests
 {
 	public class DatabaseFileTests
 	{
-		/// <summary>A new Jet file with one table: Id a counter, Name text, Born a date.</summary>
-		private static Query NewDatabase(out string file)
-		{
-			file = Path.Combine(Files.NewFolder(), "data.mdb");
-			Assert.True(QueryFactory.CreateDatabase(file));
-			Query query = QueryFactory.GetQuery(string.Format(Query.ACCESS_CNX, file));
-			Assert.True(query.Execute("CREATE TABLE [People] ([Id] COUNTER, [Name] TEXT(255), [Born] DATETIME, [Note] MEMO)"), Files.Message(query.LastException));
-			return query;
-		}
+		/// <summary>One table: Id a counter, Name text, Born a date, Note a memo.</summary>
+		private const string CreatePeople = "CREATE TABLE [People] ([Id] COUNTER, [Name] TEXT(255), [Born] DATETIME, [Note] MEMO)";
 
 		[Fact]
 		public void QueryRunsJetSqlOnANewFile()
 		{
-			string file;
-			Query query = NewDatabase(out file);
+			Query query = QueryFactory.GetQuery(string.Format(Query.ACCESS_CNX, Files.NewDatabase("data.mdb", CreatePeople)));
 			QueryTransaction transaction = new QueryTransaction();
 			transaction.Add("INSERT INTO [People] ([Name], [Born]) VALUES ('Ann', #01/31/1990 08:30:00#)");
 			transaction.Add("INSERT INTO [People] ([Name]) VALUES ('Bob')");
@@ -71,10 +63,7 @@ namespace Backend.Tests
 		[Fact]
 		public void CompactKeepsTheDataAndBackupZipsACompactedCopy()
 		{
-			string file;
-			Query query = NewDatabase(out file);
-			Assert.True(query.Execute("INSERT INTO [People] ([Name]) VALUES ('Ann')"));
-			QueryFactory.RemoveCacheQuery(query.ConnectionString);
+			string file = Files.NewDatabase("data.mdb", CreatePeople, "INSERT INTO [People] ([Name]) VALUES ('Ann')");
 
 			Assert.True(DbFile.Compact(file), Files.Message(DbFile.LastException));
 			Assert.Equal(1, Files.Select(file, "SELECT Count(*) AS CountOfPeople FROM [People]")[0][0]);
