@@ -3,7 +3,7 @@
 // Jet SQL is rewritten where SQLite's syntax differs, and values come back typed as Jet gives
 // them (integers as Int32). With Extended Properties "text;…", as with Jet's text driver, Data
 // Source is a folder and each delimited file in it is a read-only table named by its file name,
-// every column text.
+// every column text, read as the file is when each statement or schema call runs.
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Globalization;
@@ -47,7 +47,7 @@ namespace System.Data.OleDb
 
 		/// <summary>
 		/// Opens the file that Data Source names, and fails as Jet does when it is missing; a text
-		/// folder is read into memory.
+		/// folder is read into memory, and read again at each statement or schema call.
 		/// </summary>
 		public override void Open()
 		{
@@ -80,6 +80,7 @@ namespace System.Data.OleDb
 		/// </summary>
 		public DataTable GetOleDbSchemaTable(Guid schema, object[] restrictions)
 		{
+			ReadTextFolder();
 			string onlyTable	= restrictions != null && restrictions.Length > 2 ? restrictions[2] as string : null;
 			DataTable result	= new DataTable();
 			result.Columns.Add("TABLE_NAME");
@@ -171,6 +172,16 @@ namespace System.Data.OleDb
 			return builder.TryGetValue(key, out value) ? value.ToString() : string.Empty;
 		}
 
+		/// <summary>
+		/// A text connection reads its folder's files anew, as Jet's text driver does.
+		/// </summary>
+		internal void ReadTextFolder()
+		{
+			string properties	= Setting("Extended Properties");
+			if (Sqlite != null && properties.StartsWith("text", StringComparison.OrdinalIgnoreCase))
+				LoadTextFolder(LocalDataSource, properties);
+		}
+
 		private static SqliteConnection Connect(string path)
 		{
 			SqliteConnection connection	= new SqliteConnection(new SqliteConnectionStringBuilder {DataSource = path}.ConnectionString);
@@ -199,6 +210,10 @@ namespace System.Data.OleDb
 			Match format		= Regex.Match(properties, @"FMT=Delimited\((.+?)\)", RegexOptions.IgnoreCase);
 			string delimiter	= format.Success ? format.Groups[1].Value : ",";
 			bool header			= !Regex.IsMatch(properties, @"HDR=No", RegexOptions.IgnoreCase);
+
+			foreach (string table in TableNames())
+				using (SqliteCommand drop = new SqliteCommand("DROP TABLE [" + table + "]", Sqlite))
+					drop.ExecuteNonQuery();
 
 			foreach (string file in Directory.GetFiles(folder))
 			{
@@ -350,6 +365,7 @@ namespace System.Data.OleDb
 			SqliteConnection sqlite	= ((OleDbConnection) Connection).Sqlite;
 			if (sqlite == null)
 				throw new InvalidOperationException("The connection is not open.");
+			((OleDbConnection) Connection).ReadTextFolder();
 			return new SqliteCommand(Translate(CommandText), sqlite);
 		}
 

@@ -82,6 +82,20 @@ namespace Backend.Tests
 		}
 
 		[Fact]
+		public void CreateNewMadeAgainReadsTheColumnAddedToTheTextFileSinceItFailed()
+		{
+			string text = Files.WriteText("leads.csv", "Name;Phone", "Ann;0611", "Bob;0622");
+			string listFile = Path.Combine(Path.GetDirectoryName(text), "leads.lst");
+			Assert.False(ListFactory.GetList().CreateNew(listFile, Files.TextConnection(text), "leads.csv", new ArrayList { "Name", "Town" }, null, "Phone", string.Empty, false));
+
+			File.WriteAllLines(text, new[] { "Name;Phone;Town", "Ann;0611;Lyon", "Bob;0622;Nice" });
+			ISyvonixList list = ListFactory.GetList();
+
+			Assert.True(list.CreateNew(listFile, Files.TextConnection(text), "leads.csv", new ArrayList { "Name", "Town" }, null, "Phone", string.Empty, false), Files.Message(list.LastException));
+			Assert.Equal(new object[] { "Lyon", "Nice" }, Column(ListFactory.GetList(listFile).GetRecords(), "Town"));
+		}
+
+		[Fact]
 		public void MergeListAppendsRowsThroughTheColumnLinks()
 		{
 			ISyvonixList list = Files.PeopleList("Ann;611;30;");
