@@ -112,10 +112,16 @@ namespace Backend.Tests
 			Assert.Equal(new[] { "0611", "0622", "0633" }, Files.Select(list.FileName, _builder.GetSQLSelect()).Select(row => row[1]));
 			Assert.Equal(3, Files.Select(list.FileName, _builder.GetSQLSelectCount())[0][0]);
 
+			// The first group's connector is left open in its combo while the group after it goes.
+			Click(All<GroupOfConditionItems>(_builder)[0], "lnkLogical");
 			Click(All<ConditionItem>(_builder)[2], "lnkRemove");
 			Click(All<ConditionItem>(_builder)[2], "lnkRemove");
 
 			Assert.Equal("(((([AskTelephone] = '0611') OR ([AskTelephone] = '0622')) OR (([AskPriority] > 1.5))))", _builder.GetSQLCondition());
+			Click(_builder, "lnAddCondition");
+			Set(All<ConditionItem>(_builder)[2], ListFactory.FieldTelephone, 1, string.Empty);
+			Assert.Equal("(((([AskTelephone] = '0611') OR ([AskTelephone] = '0622')) OR (([AskPriority] > 1.5))) AND ((([AskTelephone] IS NOT NULL))))", _builder.GetSQLCondition());
+			Click(All<ConditionItem>(_builder)[0], "lnkRemove");
 			Click(All<ConditionItem>(_builder)[0], "lnkRemove");
 			Click(All<ConditionItem>(_builder)[0], "lnkRemove");
 			Assert.Equal(string.Empty, _builder.GetSQLCondition());
@@ -126,6 +132,9 @@ namespace Backend.Tests
 		public void FromXmlGivesBackTheSameConditions()
 		{
 			BuildSample();
+			// Off screen, as on a hidden form or tab, every control's Visible reads false.
+			_builder.Visible = false;
+			Assert.Equal(Sample, _builder.GetSQLCondition());
 			string xml = _builder.ToXml("Sample");
 			XmlDocument document = new XmlDocument();
 			document.LoadXml(xml);

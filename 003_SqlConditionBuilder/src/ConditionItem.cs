@@ -76,6 +76,12 @@ namespace SqlConditionBuilder
 
 		private string _strLogical;
 
+		/// <summary>
+		/// Set by DisplayLogical and cleared by HideLogical, so it holds whether the connector is
+		/// shown even while the control is off screen and Visible reads false.
+		/// </summary>
+		private bool _isLogicalShown;
+
 		private string _strValuesDisplay;
 
 		private string _strValues;
@@ -597,6 +603,7 @@ namespace SqlConditionBuilder
 			this.Update();
 			this._subCondition.Visible = false;
 			this.Controls.Remove(this._subCondition);
+			this._subCondition.Dispose();
 			this._subCondition = null;
 			this.UpdateLinksSizeAndPosition();
 		}
@@ -671,10 +678,11 @@ namespace SqlConditionBuilder
 		}
 
 		/// <summary>
-		/// The visibility of lnkLogical decides whether the operator is emitted in SQL and XML.
+		/// Whether the connector is shown decides whether the operator is emitted in SQL and XML.
 		/// </summary>
 		public void DisplayLogical()
 		{
+			this._isLogicalShown = true;
 			this.lnkLogical.Visible = true;
 			this._strLogical = this.cmbLogical.SelectedValue.ToString();
 			this.lnkAddCondition.Visible = false;
@@ -684,7 +692,9 @@ namespace SqlConditionBuilder
 
 		public void HideLogical()
 		{
+			this._isLogicalShown = false;
 			this.lnkLogical.Visible = false;
+			this.cmbLogical.Visible = false;
 			this._strLogical = string.Empty;
 			this.lnkAddCondition.Visible = true;
 			this.lnkAddSubCondition.Visible = true;
@@ -709,7 +719,7 @@ namespace SqlConditionBuilder
 			for (int i = 0; i < array2.Length; i++)
 			{
 				string text2 = array2[i];
-				if (!(text2 == string.Empty))
+				if (!(text2 == string.Empty) || this._strValues == string.Empty)
 				{
 					if (text != string.Empty)
 					{
@@ -717,9 +727,10 @@ namespace SqlConditionBuilder
 					}
 					text += "(";
 					text = text + "[" + this._currentField.Name + "]";
-					// The NULL test looks at the whole value string, not the piece. Compare index
-					// 0 (" = ") gives IS NULL, and any other index gives IS NOT NULL.
-					if (this._strValues.ToUpper().Trim() == "NULL")
+					// The NULL test looks at the whole value string, not the piece; an empty value
+					// counts as NULL. Compare index 0 (" = ") gives IS NULL, and any other index
+					// gives IS NOT NULL.
+					if (this._strValues.ToUpper().Trim() == "NULL" || this._strValues == string.Empty)
 					{
 						if (this.cmbCompare.SelectedIndex == 0)
 						{
@@ -744,7 +755,7 @@ namespace SqlConditionBuilder
 			string text3 = "(" + text + ")";
 			// The logical operator is emitted only while its link or combo is shown. HideLogical
 			// also empties _strLogical.
-			if (this.lnkLogical.Visible || this.cmbLogical.Visible)
+			if (this._isLogicalShown)
 			{
 				text3 += this._strLogical;
 			}
@@ -768,7 +779,7 @@ namespace SqlConditionBuilder
 			text = text + " Compare=\"" + this.cmbCompare.SelectedIndex + "\"";
 			text = text + " Value=\"" + XmlHelper.CleanAttribute(this._strValues) + "\"";
 			text = text + " Display=\"" + XmlHelper.CleanAttribute(this._strValuesDisplay) + "\" />";
-			if (this.lnkLogical.Visible || this.cmbLogical.Visible)
+			if (this._isLogicalShown)
 			{
 				// _strLogical keeps its surrounding spaces here, and the loader trims them.
 				text = text + "<Logic>" + this._strLogical + "</Logic>";

@@ -113,9 +113,9 @@ namespace SqlConditionBuilder
         public void DisplayLogical()
         {
             // Returns early if the connector is already shown, so repeated calls don't grow the
-            // height again. The link and the combo take turns, so either one being visible counts
-            // as shown.
-            if (lnkLogical.Visible || cmbLogical.Visible) return;
+            // height again. _strLogical is set exactly while it is shown, whether the link or the
+            // combo stands in its place, and whether or not the control is on screen.
+            if (_strLogical != string.Empty) return;
 
             Height = Height + lnkLogical.Height + 10;
             lnkLogical.Visible = true;
@@ -126,9 +126,10 @@ namespace SqlConditionBuilder
         }
         public void HideLogical()
         {
-            if (!(lnkLogical.Visible || cmbLogical.Visible)) return;
+            if (_strLogical == string.Empty) return;
 
             lnkLogical.Visible = false;
+            cmbLogical.Visible = false;
             Height = Height - (lnkLogical.Height + 10);
             _strLogical = string.Empty;
             Update();
@@ -151,7 +152,7 @@ namespace SqlConditionBuilder
 
             strSql += ")";
 
-            if (lnkLogical.Visible || cmbLogical.Visible)
+            if (_strLogical != string.Empty)
             {
                 strSql += _strLogical;
             }
@@ -168,7 +169,7 @@ namespace SqlConditionBuilder
             }
             // The Logic element is written after the conditions. The XML constructor accepts it in
             // any position among the children.
-            if (lnkLogical.Visible || cmbLogical.Visible)
+            if (_strLogical != string.Empty)
             {
                 strXml += "<" + XmlLogic + ">" + _strLogical + "</" + XmlLogic + ">";
             }
