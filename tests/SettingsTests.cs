@@ -12,8 +12,7 @@ namespace Backend.Tests
 
 		public SettingsTests()
 		{
-			// What an installer lays down: the settings folder, and the Scripts folder beside the program.
-			Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/Syvonix");
+			// What an installer lays down: the Scripts folder beside the program.
 			Directory.CreateDirectory(_scripts);
 			_settings[Settings.ScriptsPath] = _scripts;
 		}
@@ -21,6 +20,10 @@ namespace Backend.Tests
 		[Fact]
 		public void SaveWritesTheValuesThatTheNextStartReads()
 		{
+			// A first save, on a machine where the settings folder is not there yet.
+			string folder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/Syvonix";
+			if (Directory.Exists(folder))
+				Directory.Delete(folder, true);
 			_settings[Settings.SameCSSClasses] = bool.TrueString;
 			_settings["Greeting"] = "a < b & c";
 

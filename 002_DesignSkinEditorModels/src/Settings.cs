@@ -175,9 +175,12 @@ namespace DesignSkinEditor.Models
 
             try
             {
-                var swFile = new StreamWriter(_strSettingsFilePath, false, Encoding.UTF8);
-                swFile.Write(sbContent.ToString());
-                swFile.Close();
+                // The vendor folder is made on the first save, where nothing has made it yet.
+                Directory.CreateDirectory(Path.GetDirectoryName(_strSettingsFilePath));
+                using (var swFile = new StreamWriter(_strSettingsFilePath, false, Encoding.UTF8))
+                {
+                    swFile.Write(sbContent.ToString());
+                }
             }
             catch (Exception ex)
             {
