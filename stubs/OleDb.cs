@@ -140,7 +140,7 @@ namespace System.Data.OleDb
 
 		protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
 		{
-			throw new NotSupportedException();
+			return new OleDbTransaction(this, Sqlite.BeginTransaction());
 		}
 
 		protected override DbCommand CreateDbCommand()
@@ -276,6 +276,32 @@ namespace System.Data.OleDb
 		}
 	}
 
+	/// <summary>A transaction on the connection's file, through SQLite's.</summary>
+	public sealed class OleDbTransaction : DbTransaction
+	{
+		private readonly OleDbConnection _connection;
+
+		internal OleDbTransaction(OleDbConnection connection, SqliteTransaction sqlite)
+		{
+			_connection	= connection;
+			Sqlite		= sqlite;
+		}
+
+		internal SqliteTransaction				Sqlite			{get; private set;}
+		public override IsolationLevel			IsolationLevel	{get {return Sqlite.IsolationLevel;}}
+		protected override DbConnection			DbConnection	{get {return _connection;}}
+
+		public override void Commit()
+		{
+			Sqlite.Commit();
+		}
+
+		public override void Rollback()
+		{
+			Sqlite.Rollback();
+		}
+	}
+
 	public sealed class OleDbCommand : DbCommand
 	{
 		public OleDbCommand()
@@ -366,7 +392,7 @@ namespace System.Data.OleDb
 			if (sqlite == null)
 				throw new InvalidOperationException("The connection is not open.");
 			((OleDbConnection) Connection).ReadTextFolder();
-			return new SqliteCommand(Translate(CommandText), sqlite);
+			return new SqliteCommand(Translate(CommandText), sqlite, Transaction == null ? null : ((OleDbTransaction) Transaction).Sqlite);
 		}
 
 		/// <summary>

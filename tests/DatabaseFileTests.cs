@@ -21,6 +21,10 @@ namespace Backend.Tests
 			transaction.Add("INSERT INTO [People] ([Name], [Born]) VALUES ('Ann', #01/31/1990 08:30:00#)");
 			transaction.Add("INSERT INTO [People] ([Name]) VALUES ('Bob')");
 			Assert.True(query.Execute(transaction), Files.Message(query.LastException));
+			QueryTransaction failing = new QueryTransaction();
+			failing.Add("DELETE FROM [People] WHERE [Name] = 'Ann'");
+			failing.Add("DELETE FROM [Nowhere]");
+			Assert.False(query.Execute(failing));
 			int id = 0;
 			Assert.True(query.Execute("INSERT INTO [People] ([Name]) VALUES ('Cid')", ref id, "People", "Id"));
 			Assert.Equal(3, id);

@@ -595,9 +595,9 @@ namespace ElneFen
                             QueryFactory.RemoveCacheQuery(output.ConnectionString);
                         return false;
                     }
-                    if (idReader.Read())
+                    // On an empty table Max returns DBNull, and ids start from 0.
+                    if (idReader.Read() && idReader["LastId"] != DBNull.Value)
                     {
-                        // On an empty table Max returns DBNull and this cast throws.
                         _currentUniqueId = (int)idReader["LastId"];
                         _currentUniqueId++;
                     }
@@ -643,6 +643,7 @@ namespace ElneFen
 
 					if (! output.Execute(Query.GetInsertQuery(ListFactory.ListTableName, record)))
 					{
+						reader.Close();
 						this._lastException	= output.LastException;
 						return false;
 					}
@@ -870,7 +871,12 @@ namespace ElneFen
 				newDb.Add(table);
 
 				FireEvent("Creating file ...");
-				newDb.CreateDatabase(fileName);
+				if (!newDb.CreateDatabase(fileName))
+				{
+					reader.Close();
+					_lastException			= newDb.LastException;
+					return false;
+				}
 
 				string connectionString			= string.Format(ConnectionStringFormat, fileName); 
 				Query myQuery					= QueryFactory.GetQuery(connectionString);
@@ -893,6 +899,8 @@ namespace ElneFen
 					if (!myQuery.Execute(query))
 					{
 						_lastException			= myQuery.LastException;
+						myQuery.Dispose();
+						reader.Close();
 						return false;
 					}
 					currentCount++;
@@ -1016,7 +1024,7 @@ namespace ElneFen
 			/// <summary>
 			/// Inserts the calls into a temporary table, rewrites their ids through the old-id
 			/// column, copies them into the call table, then drops the temporary table and the
-			/// column. Insert and drop failures are ignored.
+			/// column. A failing insert stops the export; drop failures are ignored.
 			/// </summary>
 			private bool AddCallsData(Query Output, IDataReader Reader, int RecordCount)
 			{
@@ -1036,7 +1044,12 @@ namespace ElneFen
 						}
 					}
 
-					Output.Execute(Query.GetInsertQuery(TemporaryCallTableName, CallFieldsRow));
+					if (! Output.Execute(Query.GetInsertQuery(TemporaryCallTableName, CallFieldsRow)))
+					{
+						Reader.Close();
+						_lastException			= Output.LastException;
+						return false;
+					}
 					CurrentCount++;
 					FireEvent(CalculatePercentage(CurrentCount, RecordCount), string.Format("Add temporary calls ({0}/{1})", CurrentCount, RecordCount));
 				}
@@ -1066,7 +1079,12 @@ namespace ElneFen
 						CallFieldsRow[i].Value	= readerCall[CallFieldsRow[i].Name];
 					}
 
-					Output.Execute(Query.GetInsertQuery(CallTableName, CallFieldsRow));
+					if (! Output.Execute(Query.GetInsertQuery(CallTableName, CallFieldsRow)))
+					{
+						readerCall.Close();
+						_lastException			= Output.LastException;
+						return false;
+					}
 					CurrentCount++;
 					FireEvent(CalculatePercentage(CurrentCount, RecordCount), string.Format("Add calls ({0}/{1})", CurrentCount, RecordCount));
 				}
@@ -1085,8 +1103,8 @@ namespace ElneFen
 				return true;
 			}
 			/// <summary>
-			/// Written as UTF-8, so accented characters are kept. Text and memo values are quoted
-			/// but embedded quotes are not escaped. Binary and other types produce an empty cell.
+			/// Written as UTF-8, so accented characters are kept. Text and memo values are quoted,
+			/// with embedded quotes doubled. Binary and other types produce an empty cell.
 			/// </summary>
 			private bool ExportToCSV(string FileName, ArrayList FieldsName, IDataReader Reader, int RecordCount)
 			{
@@ -1142,11 +1160,11 @@ namespace ElneFen
 									break;
 
 								case eFieldType.Text:
-									row += "\"" + Reader[FieldsName[i].ToString()].ToString() + "\"";
+									row += "\"" + Reader[FieldsName[i].ToString()].ToString().Replace("\"", "\"\"") + "\"";
 									break;
 
 								case eFieldType.Memo:
-									row += "\"" + Reader[FieldsName[i].ToString()].ToString() + "\"";
+									row += "\"" + Reader[FieldsName[i].ToString()].ToString().Replace("\"", "\"\"") + "\"";
 									break;
 
 								default:
@@ -1402,6 +1420,7 @@ namespace ElneFen
 				{
 					myStack.Add(string.Format(DeleteFormat, myReader[ListFactory.FieldListId]));
 				}
+				myReader.Close();
 
 				if (! _inputQuery.Execute(myStack))
 				{
@@ -1944,9 +1963,7 @@ namespace ElneFen
 						xmlBuilder.Append("<" + CallStates.XmlState + " ");
 						xmlBuilder.Append(CallStates.XmlAttId + "=\"" + state.StateCode.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\" ");
 						xmlBuilder.Append(CallStates.XmlAttType + "=\"" + ((int)state.Type).ToString(System.Globalization.CultureInfo.InvariantCulture) + "\" ");
-						// The name is not XML-escaped, so quotes or ampersands in a name produce a
-						// file that fails to load.
-						xmlBuilder.Append(CallStates.XmlAttName + "=\"" + state.Name + "\" ");
+						xmlBuilder.Append(CallStates.XmlAttName + "=\"" + XmlHelper.CleanAttribute(state.Name) + "\" ");
 						xmlBuilder.Append("/>");
 					}
 				}

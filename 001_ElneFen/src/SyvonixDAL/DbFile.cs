@@ -70,9 +70,11 @@ namespace ElneFen.SyvonixDAL
 				return false;
 			}
 
+			object oJetEngine	= null;
+
 			try
 			{
-				string strTempDB	= destFile == string.Empty ? GenerateFileName(oFile.DirectoryName, ".mdb") : destFile;
+				string strTempDB	= destFile == string.Empty ? GenerateFileName(oFile.DirectoryName + "\\", ".mdb") : destFile;
 
 				object[]  arrParams	= new object[]
 					{
@@ -80,7 +82,7 @@ namespace ElneFen.SyvonixDAL
 						"Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + strTempDB  + ";Jet OLEDB:Engine Type=5"
 					};
 
-				object oJetEngine	= Microsoft.VisualBasic.Interaction.CreateObject("JRO.JetEngine");
+				oJetEngine			= Microsoft.VisualBasic.Interaction.CreateObject("JRO.JetEngine");
 
 				oJetEngine.GetType()
 						.InvokeMember("CompactDatabase", BindingFlags.InvokeMethod,
@@ -100,6 +102,8 @@ namespace ElneFen.SyvonixDAL
 			}
 			catch(Exception e)
 			{
+				if(oJetEngine != null && Marshal.IsComObject(oJetEngine))
+					Marshal.ReleaseComObject(oJetEngine);
 				LastException	= e;
 				return false;
 			}
@@ -192,13 +196,15 @@ namespace ElneFen.SyvonixDAL
 		/// <param name="connectionString"></param>
 		public static void RemoveCacheQuery(string connectionString)
 		{
-			string cacheID	= connectionString.ToUpper();
-
-			if(SArrQueries.ContainsKey(cacheID))
+			// GetQuery with a connection type puts the type in front of the key.
+			foreach(string cacheID in new string[]{connectionString.ToUpper(), eConnectionType.OLEDbConnection + connectionString.ToUpper(), eConnectionType.SqlConnection + connectionString.ToUpper()})
 			{
-				((DefaultQuery) SArrQueries[cacheID]).Dispose();
-				SArrQueries.Remove(cacheID);
-				GC.Collect();
+				if(SArrQueries.ContainsKey(cacheID))
+				{
+					((DefaultQuery) SArrQueries[cacheID]).Dispose();
+					SArrQueries.Remove(cacheID);
+					GC.Collect();
+				}
 			}
 		}
 
@@ -466,13 +472,14 @@ namespace ElneFen.SyvonixDAL
 				return false;
 
 			System.Data.IDbCommand cmd	= GetCommand(SQLQuery);
+			System.Data.IDataReader rst	= null;
 
 			try
 			{
 				cmd.ExecuteNonQuery();
 
 				string	strQuery	= "SELECT max(" + FieldName + ") AS NewID FROM [" + TableName + "];";
-				System.Data.IDataReader rst	= GetReader(strQuery);
+				rst					= GetReader(strQuery);
 				rst.Read();
 				Value	= Convert.ToInt32(rst["NewID"].ToString());
 				rst.Close();
@@ -481,6 +488,8 @@ namespace ElneFen.SyvonixDAL
 			}
 			catch(Exception e)
 			{
+				if(rst != null)
+					rst.Close();
 				m_oException	= e;
 				return false;
 			}
@@ -492,10 +501,14 @@ namespace ElneFen.SyvonixDAL
 				return false;
 
 			System.Data.IDbCommand cmd	= GetCommand();
+			System.Data.IDbTransaction transaction	= null;
 			string item					= String.Empty;
 
 			try
 			{
+				// The statements stand or fall together: a failing one undoes those before it.
+				transaction		= m_oDbConnection.BeginTransaction();
+				cmd.Transaction	= transaction;
 				for(int i=0; i<Transaction.Count; i++)
 				{
 					item		= Transaction[i];
@@ -503,10 +516,13 @@ namespace ElneFen.SyvonixDAL
 					cmd.ExecuteNonQuery();
 				}
 
+				transaction.Commit();
 				return true;
 			}
 			catch(Exception e)
 			{
+				if(transaction != null)
+					transaction.Rollback();
 				m_oException	= e;
 				m_oException.Data.Add("query", item);
 				return false;
@@ -547,7 +563,7 @@ namespace ElneFen.SyvonixDAL
 				if(m_nConnectionType == QueryFactory.eConnectionType.OLEDbConnection)
 					schemaTable	= ((System.Data.OleDb.OleDbConnection)m_oDbConnection).GetOleDbSchemaTable(System.Data.OleDb.OleDbSchemaGuid.Tables, new System.Object[]{null, null, null, null});
 				else if(m_nConnectionType == QueryFactory.eConnectionType.SqlConnection)
-					schemaTable	= ((System.Data.SqlClient.SqlConnection)m_oDbConnection).GetSchema();
+					schemaTable	= ((System.Data.SqlClient.SqlConnection)m_oDbConnection).GetSchema("Tables");
 
 				string item	= string.Empty;
 
@@ -577,6 +593,7 @@ namespace ElneFen.SyvonixDAL
 
 			if(!OpenDatabase())
 				return null;
+			ADODB.ConnectionClass adoconnection	= null;
 			try
 			{
 				System.Data.DataTable schemaTable	= null;
@@ -599,7 +616,7 @@ namespace ElneFen.SyvonixDAL
 
 				CloseDatabase();
 
-				var adoconnection	= new ADODB.ConnectionClass();
+				adoconnection		= new ADODB.ConnectionClass();
 				adoconnection.Open(m_strConnectionString, "", "", -1);
 
 				var catalog	= new ADOX.CatalogClass();
@@ -689,6 +706,8 @@ namespace ElneFen.SyvonixDAL
 			}
 			catch(Exception e)
 			{
+				if(adoconnection != null)
+					adoconnection.Close();
 				m_oException	= e;
 				return null;
 			}
@@ -863,6 +882,7 @@ namespace ElneFen.SyvonixDAL
 			}
 			catch(Exception e)
 			{
+				adoconnection.Close();
 				m_oException	= e;
 				return false;
 			}
@@ -876,6 +896,7 @@ namespace ElneFen.SyvonixDAL
 				catch(Exception e)
 				{
 					adocatalog.Tables.Refresh();
+					adoconnection.Close();
 					m_oException	= e;
 					return false;
 				}
