@@ -14,7 +14,7 @@ namespace SqlConditionBuilder
 	/// </summary>
 	public class ConditionItem : UserControl
 	{
-		private const string XmlNode = "Condition";
+		private const string XmlRoot = "Condition";
 
 		private const string XmlField = "Field";
 
@@ -150,11 +150,11 @@ namespace SqlConditionBuilder
 			for (int i = 0; i < node.ChildNodes.Count; i++)
 			{
 				XmlNode child = node.ChildNodes[i];
-				if (child.Name == "Field")
+				if (child.Name == XmlField)
 				{
 					this.InitCondition(child);
 				}
-				else if (child.Name == "Logic")
+				else if (child.Name == XmlLogic)
 				{
 					this._isLoading = false;
 					// Logic text is trimmed and re-padded because the combo values are " AND " and
@@ -189,10 +189,10 @@ namespace SqlConditionBuilder
 
 		private void InitCondition(XmlNode child)
 		{
-			if (child.Attributes != null && child.Attributes["Name"] != null) {
+			if (child.Attributes != null && child.Attributes[XmlAttName] != null) {
 				foreach (object item in this.cmbField.Items)
 				{
-				    if (((IDbField)((ComboBoxItem)item).Value).Name != child.Attributes["Name"].Value) continue;
+				    if (((IDbField)((ComboBoxItem)item).Value).Name != child.Attributes[XmlAttName].Value) continue;
 
 				    // _isLoading is lowered only around each step so ChangeField and ChangeCompare
 				    // actually run, then raised again for the rest of construction.
@@ -203,42 +203,42 @@ namespace SqlConditionBuilder
 				    break;
 				}
 			}
-			if (child.Attributes != null && child.Attributes["Compare"] != null)
+			if (child.Attributes != null && child.Attributes[XmlAttCompare] != null)
 			{
 				this._isLoading = false;
 				// Compare is restored as an index into the list chosen by ChangeField, so it has
 				// to follow the field restore. ChangeField rebinds the list and resets the index
 				// to 0. The saved index only means the same operator while the InitCompare list
 				// order stays unchanged.
-				this.cmbCompare.SelectedIndex = System.Convert.ToInt32(child.Attributes["Compare"].Value);
+				this.cmbCompare.SelectedIndex = System.Convert.ToInt32(child.Attributes[XmlAttCompare].Value);
 				this.ChangeCompare();
 				this._isLoading = true;
 			}
-			if (child.Attributes == null || child.Attributes["Value"] == null || child.Attributes["Display"] == null)
+			if (child.Attributes == null || child.Attributes[XmlAttValue] == null || child.Attributes[XmlAttDisplay] == null)
 			{
 				return;
 			}
-			string text = child.Attributes["Value"].Value;
+			string value = child.Attributes[XmlAttValue].Value;
 			// Display is kept only when it differs from Value. A differing pair was set through
 			// OnValuesClick and is restored as custom values, bypassing the editor controls.
-			string text2 = (child.Attributes["Value"].Value != child.Attributes["Display"].Value) ? child.Attributes["Display"].Value : string.Empty;
+			string display = (child.Attributes[XmlAttValue].Value != child.Attributes[XmlAttDisplay].Value) ? child.Attributes[XmlAttDisplay].Value : string.Empty;
 			this._isLoading = false;
 			bool customValues = false;
-			if (text2 != string.Empty)
+			if (display != string.Empty)
 			{
 				customValues = true;
-				this._strValues = text;
-				this._strValuesDisplay = text2;
+				this._strValues = value;
+				this._strValuesDisplay = display;
 			}
 			else
 			{
 				if (this._currentField.Type == eFieldType.Bool)
 				{
-					this.cmbValues.SelectedIndex = System.Convert.ToInt32(text);
+					this.cmbValues.SelectedIndex = System.Convert.ToInt32(value);
 				}
 				else
 				{
-					this.txtValues.Text = text;
+					this.txtValues.Text = value;
 				}
 			}
 			this.ChangeValues(customValues);
@@ -262,14 +262,14 @@ namespace SqlConditionBuilder
 		{
 			this.cmbField.LostFocus += this.cmbField_LostFocus;
 			IDbFieldCollection fields = this._table.Fields;
-			ArrayList arrayList = new ArrayList();
-			foreach (IDbField iDbField in fields)
+			ArrayList dataSource = new ArrayList();
+			foreach (IDbField field in fields)
 			{
-				arrayList.Add(new ComboBoxItem(iDbField, iDbField.Name));
+				dataSource.Add(new ComboBoxItem(field, field.Name));
 			}
 			this.cmbField.ValueMember = "Value";
 			this.cmbField.DisplayMember = "Text";
-			this.cmbField.DataSource = arrayList;
+			this.cmbField.DataSource = dataSource;
 			if (this.cmbField.Items.Count > 0)
 			{
 				this.cmbField.SelectedIndex = 0;
@@ -437,8 +437,8 @@ namespace SqlConditionBuilder
 			// and is not committed.
 			if (this.txtValues.Text.ToUpper().Trim() != "NULL" && this._currentField.Type != eFieldType.Date && this._currentField.Type != eFieldType.String)
 			{
-				double num;
-				if (!double.TryParse(this.txtValues.Text, out num))
+				double number;
+				if (!double.TryParse(this.txtValues.Text, out number))
 				{
 					MessageBox.Show(Translations.t("MsgEnterValidNumber"));
 					this.txtValues.SelectAll();
@@ -634,17 +634,17 @@ namespace SqlConditionBuilder
 
 		private void SetIdealSizeOfCombos(ComboBox Combo)
 		{
-			int num = 0;
-			foreach (object obj in Combo.Items)
+			int longestText = 0;
+			foreach (object item in Combo.Items)
 			{
-				if (((ComboBoxItem)obj).Text.Length > num)
+				if (((ComboBoxItem)item).Text.Length > longestText)
 				{
-					num = ((ComboBoxItem)obj).Text.Length;
+					longestText = ((ComboBoxItem)item).Text.Length;
 				}
 			}
 			// Width is estimated from character count. For example, a longest text of 10
 			// characters gives 10 × 7 + 20 = 90 px.
-			Combo.Width = num * 7 + 20;
+			Combo.Width = longestText * 7 + 20;
 			Combo.Update();
 		}
 
@@ -663,16 +663,16 @@ namespace SqlConditionBuilder
 			this.lnkAddSubCondition.Left = this.lnkAddCondition.Left + this.lnkAddCondition.Width + 30;
 			// The row is as wide as the remove link's right edge plus 30, or the sub-group width
 			// plus 5 if that is larger. Height reaches 5 px below the sub-group.
-			int num = this.lnkRemove.Left + this.lnkRemove.Width + 30;
+			int width = this.lnkRemove.Left + this.lnkRemove.Width + 30;
 			if (this._subCondition == null) {
-			    this.Width = num;
+			    this.Width = width;
 			} else {
-			    if (num < this._subCondition.Width + 5)
+			    if (width < this._subCondition.Width + 5)
 			    {
-			        num = this._subCondition.Width + 5;
+			        width = this._subCondition.Width + 5;
 			    }
 			    this.Height = this._subCondition.Top + this._subCondition.Height + 5;
-			    this.Width = num;
+			    this.Width = width;
 			}
 		    this.Update();
 		}
@@ -710,23 +710,22 @@ namespace SqlConditionBuilder
 			// Each non-empty ';'-separated value becomes "([Field] op value)", and the pieces are
 			// joined with OR. For example, field Age, " = " and "3;5" give "(([Age] = v3) OR
 			// ([Age] = v5))", where each v is what GetValueForQuery returns.
-			string[] array = this._strValues.Split(new[]
+			string[] values = this._strValues.Split(new[]
 			{
 				';'
 			});
-			string text = string.Empty;
-			string[] array2 = array;
-			for (int i = 0; i < array2.Length; i++)
+			string condition = string.Empty;
+			for (int i = 0; i < values.Length; i++)
 			{
-				string text2 = array2[i];
-				if (!(text2 == string.Empty) || this._strValues == string.Empty)
+				string value = values[i];
+				if (value != string.Empty || this._strValues == string.Empty)
 				{
-					if (text != string.Empty)
+					if (condition != string.Empty)
 					{
-						text += " OR ";
+						condition += " OR ";
 					}
-					text += "(";
-					text = text + "[" + this._currentField.Name + "]";
+					condition += "(";
+					condition = condition + "[" + this._currentField.Name + "]";
 					// The NULL test looks at the whole value string, not the piece; an empty value
 					// counts as NULL. Compare index 0 (" = ") gives IS NULL, and any other index
 					// gives IS NOT NULL.
@@ -734,62 +733,62 @@ namespace SqlConditionBuilder
 					{
 						if (this.cmbCompare.SelectedIndex == 0)
 						{
-							text += " IS NULL";
+							condition += " IS NULL";
 						}
 						else
 						{
-							text += " IS NOT NULL";
+							condition += " IS NOT NULL";
 						}
 					}
 					else
 					{
-					    text += this._strCompare;
+					    condition += this._strCompare;
 					    // The shared field object is used to format each piece, so after this
 					    // method it holds the last piece as its Value.
-					    this._currentField.Value = text2;
-					    text += this._currentField.GetValueForQuery();
+					    this._currentField.Value = value;
+					    condition += this._currentField.GetValueForQuery();
 					}
-					text += ")";
+					condition += ")";
 				}
 			}
-			string text3 = "(" + text + ")";
+			string sql = "(" + condition + ")";
 			// The logical operator is emitted only while its link or combo is shown. HideLogical
 			// also empties _strLogical.
 			if (this._isLogicalShown)
 			{
-				text3 += this._strLogical;
+				sql += this._strLogical;
 			}
 			if (this._subCondition != null)
 			{
 				// The sub-group goes after the operator, for example "(A) AND (B)".
-				text3 = text3 + "(" + this._subCondition.GetSQLCondition() + ")";
+				sql = sql + "(" + this._subCondition.GetSQLCondition() + ")";
 			}
-			return text3;
+			return sql;
 		}
 
 		public string ToXml()
 		{
 			if (this._currentField == null)
 			{
-				return "<Condition/>";
+				return "<" + XmlRoot + "/>";
 			}
-			string text = "<Condition>";
-			text = text + "<Field Name=\"" + XmlHelper.CleanAttribute(this._currentField.Name) + "\"";
+			string xml = "<" + XmlRoot + ">";
+			xml = xml + "<" + XmlField + " " + XmlAttName + "=\"" + XmlHelper.CleanAttribute(this._currentField.Name) + "\"";
 			// Compare is stored as the list index, not the operator text.
-			text = text + " Compare=\"" + this.cmbCompare.SelectedIndex + "\"";
-			text = text + " Value=\"" + XmlHelper.CleanAttribute(this._strValues) + "\"";
-			text = text + " Display=\"" + XmlHelper.CleanAttribute(this._strValuesDisplay) + "\" />";
+			xml = xml + " " + XmlAttCompare + "=\"" + this.cmbCompare.SelectedIndex + "\"";
+			xml = xml + " " + XmlAttValue + "=\"" + XmlHelper.CleanAttribute(this._strValues) + "\"";
+			xml = xml + " " + XmlAttDisplay + "=\"" + XmlHelper.CleanAttribute(this._strValuesDisplay) + "\" />";
 			if (this._isLogicalShown)
 			{
 				// _strLogical keeps its surrounding spaces here, and the loader trims them.
-				text = text + "<Logic>" + this._strLogical + "</Logic>";
+				xml = xml + "<" + XmlLogic + ">" + this._strLogical + "</" + XmlLogic + ">";
 			}
 			if (this._subCondition != null)
 			{
-				text += this._subCondition.ToXml();
+				xml += this._subCondition.ToXml();
 			}
-			text += "</Condition>";
-			return text;
+			xml += "</" + XmlRoot + ">";
+			return xml;
 		}
 
 		private void dtValues_ValueChanged(object sender, EventArgs e)

@@ -165,7 +165,7 @@ namespace SqlConditionBuilder
             for (int i = 0; i < grpSubItems.Controls.Count; i++)
             {
                 ConditionItem crlItem = (ConditionItem)grpSubItems.Controls[i];
-                strXml += crlItem.ToXml(); ;
+                strXml += crlItem.ToXml();
             }
             // The Logic element is written after the conditions. The XML constructor accepts it in
             // any position among the children.
@@ -297,7 +297,7 @@ namespace SqlConditionBuilder
         }
         else
         {
-                grpSubItems.Height = intBottom + 10; ;
+                grpSubItems.Height = intBottom + 10;
                 grpSubItems.Width = intRight + 10; 
                 grpSubItems.Visible = true;
                 grpSubItems.Update();
