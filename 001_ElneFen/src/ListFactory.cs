@@ -27,7 +27,7 @@ namespace ElneFen
 		private const string FieldDeprecatedSurveyInterview				= "AskSurveyInterviewId";
 		private const string FieldSurveyInterview						= "AskSurveyIntvwId";
 		private const string FieldDeprecatedAppointmentTime				= "AskDateRappel";
-		private const string FIELD_APPOINTMENT_TIME						= "AskAppTime";
+		private const string FieldAppointmentTime						= "AskAppTime";
 		private const string FieldDeprecatedAppointmentMessage			= "AskMessage";
 		private const string FieldAppointmentMessage					= "AskAppMessage";
 		private const string FieldDeprecatedAppointmentImportance		= "AskImportance";
@@ -144,7 +144,7 @@ namespace ElneFen
 			fields.Add(DbObjectFactory.GetField(FieldSurveyInterview, eFieldType.Long));
 			fields[FieldSurveyInterview].Nullable = true;
 
-			fields.Add(DbObjectFactory.GetField(FIELD_APPOINTMENT_TIME, eFieldType.Date));
+			fields.Add(DbObjectFactory.GetField(FieldAppointmentTime, eFieldType.Date));
 
 			fields.Add(DbObjectFactory.GetField(FieldAppointmentImportance, eFieldType.Long));
 			fields[FieldAppointmentImportance].Nullable		= true;
@@ -467,7 +467,7 @@ namespace ElneFen
 
 					// Manual ids are handed out sequentially from _currentUniqueId; the counter
 					// persists across calls on this instance.
-					if (recordField.Name == FieldListId && doManualIncrement != false)
+					if (recordField.Name == FieldListId && doManualIncrement)
 					{
 						recordField.Value	= _currentUniqueId;
 						this._currentUniqueId++;
@@ -568,10 +568,10 @@ namespace ElneFen
                 IDataReader readerById = _inputQuery.GetReader(sqlById);
                 IDbFieldCollection fieldsFormat = Database[ListFactory.ListTableName].Fields;
 
-                // template is true only when the key field exists and is not auto-increment; ids
-                // then continue from the file's current maximum. For example, with Max = 41 the
-                // next row gets 42.
-                bool template = false;
+                // doManualIncrement is true only when the key field exists and is not
+                // auto-increment; ids then continue from the file's current maximum. For example,
+                // with Max = 41 the next row gets 42.
+                bool doManualIncrement = false;
                 foreach (IDbField field in fieldsFormat)
                 {
                     if (field.Name == ListFactory.FieldListId)
@@ -580,11 +580,11 @@ namespace ElneFen
                         {
                             break;
                         }
-                        template = true;
+                        doManualIncrement = true;
                         break;
                     }
                 }
-                if (template)
+                if (doManualIncrement)
                 {
                     _currentUniqueId = 0;
                     IDataReader idReader = output.GetReader("SELECT Max(" + FieldListId + ") AS LastId FROM [" + ListTableName + "];");
@@ -606,7 +606,7 @@ namespace ElneFen
 
                 // When the copy fails, the cached queries are not removed and the file is not
                 // compacted.
-                if (!FillData(output, readerById, telephoneColumn, emailColumn, recordCount, fieldsFormat, columnLinks, prefixWithZero, template)) return false;
+                if (!FillData(output, readerById, telephoneColumn, emailColumn, recordCount, fieldsFormat, columnLinks, prefixWithZero, doManualIncrement)) return false;
                     QueryFactory.RemoveCacheQuery(_inputQuery.ConnectionString);
                     QueryFactory.RemoveCacheQuery(output.ConnectionString);
 
@@ -657,7 +657,7 @@ namespace ElneFen
 			/// </summary>
 			private int CalculatePercentage(int Current, int Total)
 			{
-				return  Convert.ToInt32(Current*100/Total);
+				return Current*100/Total;
 			}
 			#endregion
 			#region SyvonixList / Export, MergeList, GetRecords
@@ -1203,7 +1203,7 @@ namespace ElneFen
 							NewFieldName		= FieldAppointmentMessage;
 							break;
 						case FieldDeprecatedAppointmentTime:
-							NewFieldName		= FIELD_APPOINTMENT_TIME;
+							NewFieldName		= FieldAppointmentTime;
 							break;
 						case FieldDeprecatedCallNow:
 							NewFieldName		= FieldCallNow;
@@ -1982,14 +1982,14 @@ namespace ElneFen
 			/// </summary>
 			private void CreateReport()
 			{
-				Hashtable CallStates			= new Hashtable();
+				Hashtable statesByCode			= new Hashtable();
 
 				// Initialize call States
 				ICallStates callStates			= ListFactory.GetStates();
 				foreach (ICallStateItem state in callStates)
 				{
-					if (!CallStates.ContainsKey(state.StateCode))
-						CallStates.Add(state.StateCode, state);
+					if (!statesByCode.ContainsKey(state.StateCode))
+						statesByCode.Add(state.StateCode, state);
 				}
 
 				// Telephony report
@@ -2008,7 +2008,7 @@ namespace ElneFen
 						}
 						else
 						{
-							CallStatItem		= (ICallStateItem) CallStates[myReader[FieldLastTelephonyResult]];
+							CallStatItem		= (ICallStateItem) statesByCode[myReader[FieldLastTelephonyResult]];
 						}
 
 						if (CallStatItem == null)
@@ -2035,7 +2035,7 @@ namespace ElneFen
 						}
 						else
 						{
-							CallStatItem		= (ICallStateItem) CallStates[myReader[FieldLastWebResult]];
+							CallStatItem		= (ICallStateItem) statesByCode[myReader[FieldLastWebResult]];
 						}
 
 						if (CallStatItem == null)

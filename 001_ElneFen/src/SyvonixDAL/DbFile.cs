@@ -211,7 +211,7 @@ namespace ElneFen.SyvonixDAL
 		public static bool CreateDatabase(string filePath)
 		{
 			var catalog	= new ADOX.CatalogClass();
-			string connectionString = string.Format("Provider=Microsoft.Jet.OLEDB.4.0;Data Source={0};",filePath);
+			string connectionString = string.Format(Query.ACCESS_CNX,filePath);
 
 			try
 			{
@@ -724,8 +724,6 @@ namespace ElneFen.SyvonixDAL
 			var oleConnection	= (System.Data.OleDb.OleDbConnection) m_oDbConnection;
 
 			// Get the file name corresponding to the table name
-			string dummyVar	= oleConnection.DataSource;
-
 			string fileName	= oleConnection.DataSource + "\\" + tableName;
 
 			var delimitorRegex	= new System.Text.RegularExpressions.Regex(
