@@ -39,7 +39,7 @@ namespace DesignSkinEditor.Models
 
         private Settings()
         {
-            _strSettingsFilePath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Syvonix\\DesignSkinSettings.xml";
+            _strSettingsFilePath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Syvonix\\" + SettingsFileName;
 
             if (File.Exists(_strSettingsFilePath))
             {
@@ -162,16 +162,16 @@ namespace DesignSkinEditor.Models
             }
 
             var sbContent = new StringBuilder();
-            sbContent.Append("<DesignSkinSettings>");
+            sbContent.Append("<" + XmlRoot + ">");
 
             foreach (var key in _settingsValues.Keys)
             {
                 // Keys are written without escaping, so a key must not contain quotes, ampersands
                 // or angle brackets, or the file will not load back.
-                sbContent.Append("<Item key=\"" + key + "\">" + HTMLEncode(_settingsValues[key].ToString()) + "</Item>");
+                sbContent.Append("<" + XmlItem + " " + XmlItemKey + "=\"" + key + "\">" + HTMLEncode(_settingsValues[key].ToString()) + "</" + XmlItem + ">");
             }
 
-            sbContent.Append("</DesignSkinSettings>");
+            sbContent.Append("</" + XmlRoot + ">");
 
             try
             {
@@ -235,9 +235,9 @@ namespace DesignSkinEditor.Models
                 return false;
             }
 
-            var nResult = Save();
+            var result = Save();
 
-            if (!nResult)
+            if (!result)
             {
                 // Only a failed save restores the copy taken by BeginTransaction; on success the
                 // edited values stay and the copy is dropped.
@@ -248,7 +248,7 @@ namespace DesignSkinEditor.Models
 
             _isTransaction = false;
 
-            return nResult;
+            return result;
         }
 
         private string HTMLEncode(string text)
